@@ -17,9 +17,7 @@ using System.Runtime.InteropServices;
 using FENLEVEL.VC.ActiveForms;
 using FENLEVEL.VC.Common;
 using FENLEVEL.Server;
-using FENLEVEL.VC.UI.Controls;
 
-using BEHC32MimeType;
 using BEHC32Service;
 
 namespace BEHCCDC32 {
@@ -57,7 +55,6 @@ namespace BEHCCDC32 {
 			base.HelpFile = "C32_Viewer_Launch_Button.chm";
 			base.BorderStyle = BorderStyle.Fixed3D;
 			base.Button.Click += new EventHandler(this.BEHC32Button_Click);
-			base.Load += new EventHandler(this.BEHC32Button_Load);
 
 			IsCareView = (gSite.AgencyCode[0] == 'I') ? false : true;
 
