@@ -1,8 +1,6 @@
 using System;
-using System.IO;
 using System.Net;
 using System.Windows.Forms;
-using System.Xml.XPath;
 using System.Xml.Xsl;
 
 namespace BEHCCDC32 {
@@ -42,7 +40,7 @@ namespace BEHCCDC32 {
 				xslt.Transform(@"C:\C32\c32.xml", @"C:\C32\c32.html");
 				this.browser.Navigate(@"C:\C32\c32.html");
 			} catch (Exception exc) {
-				MessageBox.Show("BEHCCDC32Comp: Unable to load C32 document from '" + this.siteUrl + "': " + exc.Message, "C32 Viewer", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				MessageBox.Show("BEHCCDC32Comp: Unable to load C32 document from '" + this.siteUrl + "': " + exc.Message, "BEHCCDC32Comp - Request.", MessageBoxButtons.OK, MessageBoxIcon.Error);
 			}
 		}
 
