@@ -46,12 +46,10 @@ public class ButtonTests : IClassFixture<ButtonTests.SiteServer> {
 	}
 
 	private readonly SiteServer siteServer;
-	private readonly string documentUrl;
 	private readonly BEHC32TcpService listening = new BEHC32TcpService();
 
 	public ButtonTests(SiteServer siteServer) {
 		this.siteServer = siteServer;
-		this.documentUrl = siteServer.DocumentUrl;
 	}
 
 	/// <summary>Waits for the site server's log of a request for the path.</summary>
@@ -79,7 +77,7 @@ public class ButtonTests : IClassFixture<ButtonTests.SiteServer> {
 		if (listeningRegistered) CSS_Session.Current.Register(this.listening);
 		RPCs.Answers.Clear();
 		RPCs.Answers["CIANBRPC GETINFO^1"] = new string[] { "CIAUCI=\"TEST\"" };
-		// Under Mono File.Exists does not map C:\C32\ccd.xsl, so the button would copy over an earlier copy without overwriting.
+		// Under Mono File.Exists does not map C:\C32\ccd.xsl, so the button's copy, not told to overwrite, would fail on an earlier copy.
 		File.Delete("C:/C32/ccd.xsl");
 		return new BEHC32Button();
 	}
@@ -131,8 +129,8 @@ public class ButtonTests : IClassFixture<ButtonTests.SiteServer> {
 	[Fact]
 	public void NumericSiteUrlBecomesHostNameAndGetsListeningIpPort() {
 		BEHC32Button button = this.Place("IHS");
-		Assert.Empty(Show(button, this.documentUrl.Replace("localhost", "127.0.0.1")));
-		Assert.Equal(this.documentUrl, button.SiteUrl);
+		Assert.Empty(Show(button, this.siteServer.DocumentUrl.Replace("localhost", "127.0.0.1")));
+		Assert.Equal(this.siteServer.DocumentUrl, button.SiteUrl);
 		Assert.Equal(this.listening.GetIpPort(IPAddress.Loopback), button.localIpPort);
 		Assert.True(button.Enabled);
 	}
@@ -143,7 +141,7 @@ public class ButtonTests : IClassFixture<ButtonTests.SiteServer> {
 		Assert.Contains("is not a valid URI", Assert.Single(Show(button, "no uri")));
 		Assert.Empty(button.localIpPort);
 
-		Assert.Empty(Messages(() => button.SiteUrl = this.documentUrl));
+		Assert.Empty(Messages(() => button.SiteUrl = this.siteServer.DocumentUrl));
 		Assert.NotEmpty(button.localIpPort);
 	}
 
@@ -153,14 +151,14 @@ public class ButtonTests : IClassFixture<ButtonTests.SiteServer> {
 	public void SiteUrlOffTheSessionServerOrFacilityDisablesButton(string sessionHost, string path, string message) {
 		BEHC32Button button = this.Place("IHS");
 		CSS_Session.Current.HostName = sessionHost;
-		Assert.Contains(message, Assert.Single(Show(button, new Uri(new Uri(this.documentUrl), path).ToString())));
+		Assert.Contains(message, Assert.Single(Show(button, new Uri(new Uri(this.siteServer.DocumentUrl), path).ToString())));
 		Assert.False(button.Enabled);
 	}
 
 	[Fact]
 	public void WithoutListeningServiceClickWarnsAndOpensNothing() {
 		BEHC32Button button = this.Place("IHS", false);
-		Assert.Contains("Unable to access C32 Viewer Listening Service", Assert.Single(Show(button, this.documentUrl)));
+		Assert.Contains("Unable to access C32 Viewer Listening Service", Assert.Single(Show(button, this.siteServer.DocumentUrl)));
 		Assert.Contains("has not completed inialization", Assert.Single(Click(button)));
 		Assert.Null(button.actionForm);
 	}
@@ -168,10 +166,10 @@ public class ButtonTests : IClassFixture<ButtonTests.SiteServer> {
 	[Fact]
 	public void ClickShowsDocumentAndHoldsNextRequestUntilViewerCloses() {
 		BEHC32Button button = this.Place("IHS");
-		Show(button, this.documentUrl);
+		Show(button, this.siteServer.DocumentUrl);
 		File.Delete("C:/C32/c32.html");
 		Assert.Empty(Click(button));
-		Assert.Equal(this.documentUrl, button.actionForm.Text);
+		Assert.Equal(this.siteServer.DocumentUrl, button.actionForm.Text);
 		string html = File.ReadAllText("C:/C32/c32.html");
 		Assert.Contains("Jane Testpatient", html);
 		Assert.Contains("Allergies", html);
@@ -203,11 +201,11 @@ public class ButtonTests : IClassFixture<ButtonTests.SiteServer> {
 		button.SiteUrl = "http://localhost/given";
 		Assert.Equal("http://localhost/given", button.SiteUrl);
 
-		RPCs.Answers["CIAVMRPC GETPAR^DOCUMENT SERVICE URL^ALL"] = new string[] { this.documentUrl };
+		RPCs.Answers["CIAVMRPC GETPAR^DOCUMENT SERVICE URL^ALL"] = new string[] { this.siteServer.DocumentUrl };
 		Assert.Empty(Show(button, "http://localhost/given"));
-		Assert.Equal(this.documentUrl, button.SiteUrl);
+		Assert.Equal(this.siteServer.DocumentUrl, button.SiteUrl);
 		Assert.Empty(Click(button));
-		Assert.Equal(this.documentUrl, button.actionForm.Text);
+		Assert.Equal(this.siteServer.DocumentUrl, button.actionForm.Text);
 		Assert.Contains("Jane Testpatient", File.ReadAllText("C:/C32/c32.html"));
 		Assert.True(this.Requested("/csp/C32TEST/ccd.xml"));
 		button.actionForm.Close();
