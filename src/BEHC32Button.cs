@@ -99,9 +99,14 @@ namespace BEHCCDC32 {
 					Regex expr = new Regex(@"^(?<proto>\w+)://(?<ipPart>\d+\.\d+\.\d+\.\d+)(?<rest>.+)", RegexOptions.Compiled);
 					Match m = expr.Match(scrubbedIp);
 					if (m.Success) {
-						IPHostEntry hostEntry = Dns.GetHostEntry(m.Groups[2].Value);
+						IPHostEntry hostEntry = null;
+						try {
+							hostEntry = Dns.GetHostEntry(m.Groups[2].Value);
+						} catch (SocketException) {
+							// No reverse entry: reported below as unresolved.
+						}
 
-						if (!string.IsNullOrEmpty(hostEntry.HostName)) {
+						if (hostEntry != null && !string.IsNullOrEmpty(hostEntry.HostName)) {
 							scrubbedIp = m.Result(m.Groups[1].Value + "://" + hostEntry.HostName + m.Groups[3].Value);
 						} else {
 							string statmnt = @"BEHC32Button: SiteUrl is numeric IP address.  Unable to resolve to server's machine.domain name.";
@@ -190,6 +195,7 @@ namespace BEHCCDC32 {
 										MessageBox.Show(msg, "BEHC32Button - Configuration.", MessageBoxButtons.OK, MessageBoxIcon.Error);
 
 										base.Enabled = false;
+										return;
 									}
 
 									bool done = false;
@@ -240,6 +246,7 @@ namespace BEHCCDC32 {
 										string msg = @"BEHC32Button: Internal error. Mismatch in network connections versus IP addresses.";
 										MessageBox.Show(msg, "BEHC32Button - Configuration.", MessageBoxButtons.OK, MessageBoxIcon.Error);
 										base.Enabled = false;
+										return;
 									}
 									srvrNrmIP = ipAddrStrings[0];
 									this.deferedLoad = false;
