@@ -143,7 +143,7 @@ namespace BEHCCDC32 {
 								ArrayList returnlist = new ArrayList();
 								string fac = string.Empty;
 
-                                RPCs.CallRPCList("CIANBRPC GETINFO", out returnlist, (int)1);
+                                RPCs.CallRPCList("CIANBRPC GETINFO", out returnlist, 1);
 								foreach (string ele in returnlist) {
 									if (ele.Length > "CIAUCI=".Length && string.Compare(ele.Substring(0, "CIAUCI=".Length), "CIAUCI=", false) == 0) {
 										fac = ele.Split('=')[1];
@@ -228,7 +228,7 @@ namespace BEHCCDC32 {
 															string ifaceAddr = ipInfo.Address.ToString();
 
 															if (ifaceAddr.IndexOf(':') < 0 && ifaceAddr.IndexOf('%') < 0) {
-																ipAddrStrings.Add(string.Format("{0}",ifaceAddr));
+																ipAddrStrings.Add(ifaceAddr);
 																descStrings.Add(iface.Description);
 																ifaceNameStrings.Add(iface.Name);
 																done = true;
