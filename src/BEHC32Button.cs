@@ -101,13 +101,13 @@ namespace BEHCCDC32 {
 					if (m.Success) {
 						IPHostEntry hostEntry = null;
 						try {
-							hostEntry = Dns.GetHostEntry(m.Groups[2].Value);
+							hostEntry = Dns.GetHostEntry(m.Groups["ipPart"].Value);
 						} catch (SocketException) {
 							// No reverse entry: reported below as unresolved.
 						}
 
 						if (hostEntry != null && !string.IsNullOrEmpty(hostEntry.HostName)) {
-							scrubbedIp = m.Result(m.Groups[1].Value + "://" + hostEntry.HostName + m.Groups[3].Value);
+							scrubbedIp = m.Result(m.Groups["proto"].Value + "://" + hostEntry.HostName + m.Groups["rest"].Value);
 						} else {
 							string statmnt = @"BEHC32Button: SiteUrl is numeric IP address.  Unable to resolve to server's machine.domain name.";
 
