@@ -310,7 +310,7 @@ namespace BEHCCDC32 {
 		}
 		#endregion IvcButton_Members
 
-		#region IvcButto_Properties
+		#region IvcButton_Properties
 
 		public string SiteUrl {
 			get { return configSiteUrl; }
