@@ -172,18 +172,18 @@ namespace BEHCCDC32 {
 							}
 
 							if (uri.Host.CompareTo("127.0.0.1") != 0 && uri.Host.ToLower().CompareTo("localhost") != 0) {
-								IPHostEntry handyLocalHostEntry = Dns.GetHostEntry(Dns.GetHostName());
+								IPHostEntry localHostEntry = Dns.GetHostEntry(Dns.GetHostName());
 								int cnt = 0;
 								int idx = 0;
-								for (int i = 0; i < handyLocalHostEntry.AddressList.Length; i++) {
-									if (handyLocalHostEntry.AddressList[i].AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork) {
+								for (int i = 0; i < localHostEntry.AddressList.Length; i++) {
+									if (localHostEntry.AddressList[i].AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork) {
 										if (cnt == 0) idx = i;
 										cnt++;
 									}
 								}
 
 								if (cnt == 1) {
-									srvrNrmIP = handyLocalHostEntry.AddressList[idx].ToString();
+									srvrNrmIP = localHostEntry.AddressList[idx].ToString();
 								} else {
 									string[] hostparts = uri.DnsSafeHost.Split(new char[1] { '.' });
 									string domain = hostparts[hostparts.Length - 2] + '.' + hostparts[hostparts.Length - 1];
@@ -255,18 +255,18 @@ namespace BEHCCDC32 {
 								srvrNrmIP = "127.0.0.1";
 							}
 
-							Int64 nrmInterfacIAddr = 0;
+							Int64 nrmInterfaceAddr = 0;
 
 							string[] sa = srvrNrmIP.Split(new char[1] { '.' });
 
-							nrmInterfacIAddr = (byte.Parse(sa[3]));
-							nrmInterfacIAddr <<= 8;
-							nrmInterfacIAddr += (byte.Parse(sa[2]));
-							nrmInterfacIAddr <<= 8;
-							nrmInterfacIAddr += (byte.Parse(sa[1]));
-							nrmInterfacIAddr <<= 8;
-							nrmInterfacIAddr += (byte.Parse(sa[0]));
-							ipaddr = new IPAddress(nrmInterfacIAddr);
+							nrmInterfaceAddr = (byte.Parse(sa[3]));
+							nrmInterfaceAddr <<= 8;
+							nrmInterfaceAddr += (byte.Parse(sa[2]));
+							nrmInterfaceAddr <<= 8;
+							nrmInterfaceAddr += (byte.Parse(sa[1]));
+							nrmInterfaceAddr <<= 8;
+							nrmInterfaceAddr += (byte.Parse(sa[0]));
+							ipaddr = new IPAddress(nrmInterfaceAddr);
 							this.localIpPort = this.tcp.GetIpPort(ipaddr);
 						} else {
 							MessageBox.Show("SiteUrl property value: '" + this.SiteUrl + "' is not a valid URI.Please configure a valid SiteUrl value.", "BEHC32Button - Configuration.", MessageBoxButtons.OK, MessageBoxIcon.Error);
